@@ -176,6 +176,10 @@ namespace selroMex.ComToBio
                     {
                         try
                         {
+                            if (s.Poll(0, SelectMode.SelectRead) && s.Available == 0)
+                            {
+                                break;          //下位机已断开
+                            }
                             if (s.Available > 0)
                             {
                                 byte[] byteRe = new byte[512];

@@ -86,6 +86,27 @@ namespace selroMex.ComToBio
         }
 
         [Fact]
+        public void LowerMachineIsAnsweredAgainAfterReconnect()
+        {
+            ComToBiostar com = StartOn(61315);
+            try
+            {
+                using (TcpClient client = new TcpClient("127.0.0.1", 61315))
+                {
+                    Assert.StartsWith("$ff0;", Ask(client, "$gh0#"));
+                }
+                using (TcpClient client = new TcpClient("127.0.0.1", 61315))
+                {
+                    Assert.StartsWith("$ff0;", Ask(client, "$gh0#"));
+                }
+            }
+            finally
+            {
+                com.Close();
+            }
+        }
+
+        [Fact]
         public void StartOnPortInUseLeavesServerStopped()
         {
             TcpListener other = new TcpListener(IPAddress.Loopback, 61313);
