@@ -1,3 +1,4 @@
+using System;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -37,73 +38,52 @@ namespace selroMex.ComToBio
             return answer.ToString();
         }
 
-        private static ComToBiostar StartOn(int port)
+        /// <summary>
+        /// 在127.0.0.1的端口上启动，set设置之后，每个命令用一个新的连接发送，返回各个回答，最后关闭
+        /// </summary>
+        private static string[] Serve(int port, Action<ComToBiostar> set, params string[] cmds)
         {
             ComToBiostar com = new ComToBiostar(port);
             com.IP = IPAddress.Loopback;
             com.Start();
-            Assert.True(com.ServerStarted);
-            return com;
+            try
+            {
+                Assert.True(com.ServerStarted);
+                set?.Invoke(com);
+                return Array.ConvertAll(cmds, cmd =>
+                {
+                    using (TcpClient client = new TcpClient("127.0.0.1", port))
+                    {
+                        return Ask(client, cmd);
+                    }
+                });
+            }
+            finally
+            {
+                com.Close();
+            }
         }
 
         [Fact]
         public void BytesBeforeCommandAreSkipped()
         {
-            ComToBiostar com = StartOn(61311);
-            try
-            {
-                using (TcpClient client = new TcpClient("127.0.0.1", 61311))
-                {
-                    Assert.StartsWith("$ff0;TEMP:", Ask(client, "zz#$gh0#"));
-                }
-            }
-            finally
-            {
-                com.Close();
-            }
+            Assert.StartsWith("$ff0;TEMP:", Serve(61311, null, "zz#$gh0#")[0]);
         }
 
         [Fact]
         public void IdsAtOrPastFermenterNumAreNotAnsweredAndCountsOutsideOneToFiveAreIgnored()
         {
-            ComToBiostar com = StartOn(61312);
-            try
-            {
-                com.FermenterNum = 2;
-                com.FermenterNum = 0;
-                com.FermenterNum = 6;
-                //$gh2#没有回答，所以第一个回答属于$gh1#
-                using (TcpClient client = new TcpClient("127.0.0.1", 61312))
-                {
-                    Assert.StartsWith("$ff1;", Ask(client, "$gh2#$gh1#"));
-                }
-                Assert.Equal(2, com.FermenterNum);
-            }
-            finally
-            {
-                com.Close();
-            }
+            //$gh2#没有回答，所以第一个回答属于$gh1#
+            string[] answers = Serve(61312, com => { com.FermenterNum = 2; com.FermenterNum = 0; com.FermenterNum = 6; }, "$gh2#$gh1#");
+            Assert.StartsWith("$ff1;", answers[0]);
         }
 
         [Fact]
         public void LowerMachineIsAnsweredAgainAfterReconnect()
         {
-            ComToBiostar com = StartOn(61315);
-            try
-            {
-                using (TcpClient client = new TcpClient("127.0.0.1", 61315))
-                {
-                    Assert.StartsWith("$ff0;", Ask(client, "$gh0#"));
-                }
-                using (TcpClient client = new TcpClient("127.0.0.1", 61315))
-                {
-                    Assert.StartsWith("$ff0;", Ask(client, "$gh0#"));
-                }
-            }
-            finally
-            {
-                com.Close();
-            }
+            string[] answers = Serve(61315, null, "$gh0#", "$gh0#");
+            Assert.StartsWith("$ff0;", answers[0]);
+            Assert.StartsWith("$ff0;", answers[1]);
         }
 
         [Fact]
@@ -122,7 +102,7 @@ namespace selroMex.ComToBio
         [Fact]
         public void PortBindsAgainAfterClose()
         {
-            StartOn(61314).Close();
+            Serve(61314, null);
             TcpListener other = new TcpListener(IPAddress.Loopback, 61314);
             other.Start();
             other.Stop();
