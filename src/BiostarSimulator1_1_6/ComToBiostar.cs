@@ -286,7 +286,7 @@ namespace selroMex.ComToBio
                            
                     }
                     offlineMessage = offlineMessage+MR+RSCAR;
-                        recipeString = onlineMessage + "#";
+                        recipeString = onlineMessage + offlineMessage + "#";
                     checkOK = true;
                 }
             }
@@ -360,6 +360,9 @@ namespace selroMex.ComToBio
                 fData[index].O2 = data.O2;
                 fData[index].CO2 = data.CO2;
                 fData[index].N2 = data.N2;
+                fData[index].F = data.F;
+                fData[index].Online = data.Online;
+                fData[index].Offline = data.Offline;
             }
         }
 

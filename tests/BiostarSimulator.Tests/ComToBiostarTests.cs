@@ -79,6 +79,15 @@ namespace selroMex.ComToBio
         }
 
         [Fact]
+        public void UpdateDataSetsFOnlineAndOfflineValuesOfTheAnswer()
+        {
+            string answer = Serve(61316, com => com.UpdateData(new FermenterData { F = 2, Online = 1, Offline = 3 }, 0), "$gh0#")[0];
+            Assert.Contains(";F:2;", answer);
+            Assert.Contains(";OUR:21;", answer);
+            Assert.Contains(";P1:3.1;", answer);
+        }
+
+        [Fact]
         public void LowerMachineIsAnsweredAgainAfterReconnect()
         {
             string[] answers = Serve(61315, null, "$gh0#", "$gh0#");

@@ -101,7 +101,8 @@ namespace selroMex.ComToBio
             {
                 string answer = ComToBiostarTests.Ask(client, "$gh0#");
                 Assert.StartsWith("$ff0;TEMP:0;F:0;ADO:0;PH1:0;V:0;EO2:0;ECO2:0;RPM:0;P:0;", answer);
-                Assert.EndsWith("#", answer);
+                Assert.Contains(";ONCALC10:0.045;P1:0.1;P2:0.2;PH2:0;", answer);
+                Assert.EndsWith(";OFFCALC10:0.018#", answer);
                 Assert.Contains("下位机已连接    发送次数: 1", StatusAfter("发送次数: 1"));
             }
         }
