@@ -189,14 +189,14 @@ namespace selroMex.ComToBio
                             }
                             if (receiveBuffer.Length >= 5)
                             {
-                                int tmp = receiveBuffer.IndexOf("$gh");
-                                if (tmp < 0)
+                                int cmdStartChar = receiveBuffer.IndexOf("$gh");
+                                if (cmdStartChar < 0)
                                 {
                                     receiveBuffer = "";
                                 }
-                                else if (tmp != 0)
+                                else if (cmdStartChar != 0)
                                 {
-                                    receiveBuffer = receiveBuffer.Remove(0, tmp);
+                                    receiveBuffer = receiveBuffer.Remove(0, cmdStartChar);
                                 }
                                 int cmdEndChar = receiveBuffer.IndexOf('#');
                                 if (cmdEndChar > 3)
