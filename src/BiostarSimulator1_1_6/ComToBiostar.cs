@@ -275,17 +275,17 @@ namespace selroMex.ComToBio
                         ";MU:" + (fData[i].Offline + 0.15f).ToString()+ ";RP1:" + (fData[i].Offline + 0.25f).ToString()+ 
                         ";RP2:" + (fData[i].Offline + 0.35f).ToString() + ";RS1:" + (fData[i].Offline + 0.45f).ToString()+ 
                         ";RS2:" + (fData[i].Offline + 0.55f).ToString();
-                    string MR = "",RSCAR="";
+                    string MR = "",OFFCA="";
                     for (int j = 0; j < 10; j++)
                     {
                         if (j < 6)
                         {
                             MR += ";R" + (j + 1).ToString() + ":" + (fData[i].Offline + i+j*0.005f).ToString();
                         }
-                        RSCAR += ";OFFCALC" + (j + 1).ToString() + ":" + (fData[i].Offline + i+j*0.002f).ToString();
+                        OFFCA += ";OFFCALC" + (j + 1).ToString() + ":" + (fData[i].Offline + i+j*0.002f).ToString();
                            
                     }
-                    offlineMessage = offlineMessage+MR+RSCAR;
+                    offlineMessage = offlineMessage+MR+OFFCA;
                         recipeString = onlineMessage + offlineMessage + "#";
                     checkOK = true;
                 }
