@@ -201,7 +201,7 @@ namespace selroMex.ComToBio
                                 int cmdEndChar = receiveBuffer.IndexOf('#');
                                 if (cmdEndChar > 3)
                                 {
-                                    byte[] sendByte = Encoding.ASCII.GetBytes(CheckCmd((receiveBuffer.Substring(0, cmdEndChar + 1))));
+                                    byte[] sendByte = Encoding.ASCII.GetBytes(CheckCmd(receiveBuffer.Substring(0, cmdEndChar + 1)));
                                     receiveBuffer = receiveBuffer.Remove(0, cmdEndChar + 1);
                                     if (sendByte.Length > 5)
                                     {
